@@ -812,7 +812,7 @@ public class GridManager : MonoBehaviour
                 {
                     if (blockList[moveIndex, col] == null)
                     {
-                        break;
+                        continue;
                     }
                     BlockPositionChange(moveIndex, col, downIndex, col);
                     downIndex++;
