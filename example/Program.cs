@@ -10,9 +10,9 @@ using UnityEngine.UI;
 
 public class Game
 {
-    public const float FrameTime = 1 / 30f;
-    public const float SettleTime = 4;
-    public const string Commands = "commands: drop C (C = column, 0 = left), key, back, pause, restore, sound, giveup, reset, quit, cancel, home; several on a line go one a frame";
+    private const float FrameTime = 1 / 30f;
+    private const float SettleTime = 4;
+    private const string Commands = "commands: drop C (C = column, 0 = left), key, back, pause, restore, sound, giveup, reset, quit, cancel, home; several on a line go one a frame";
     public readonly GridManager gridManager;
     private readonly Dictionary<string, (GameObject button, Action click)> buttons;
 
@@ -243,7 +243,7 @@ public class Game
 
     private void Settle()
     {
-        for (float time = 0; time < SettleTime && !Application.quitCalled; time += FrameTime)
+        for (float time = 0; time < SettleTime; time += FrameTime)
         {
             Frame();
         }
