@@ -162,6 +162,12 @@ public class JobTests
         Game next = Start(prefs);
         Assert.Equal(row, Row(next, 0));
         Assert.Equal(waiting, next.NewAndNext());
+
+        // Left just as a block lands, before the next one comes up: the next start brings it up.
+        next.Play("drop 0 key key home");
+        Game landed = Start(prefs);
+        Assert.Equal(waiting[0], landed.Cell(0, 0));
+        Assert.Equal(waiting[1], landed.NewAndNext()[0]);
     }
 
     [Fact]

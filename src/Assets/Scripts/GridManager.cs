@@ -169,7 +169,7 @@ public class GridManager : MonoBehaviour
                 {
                     saveDataExist = false;
                 }
-                else
+                if (newBlock.isEmpty())
                 {
                     newBlock.put(GenerateNewBlock());
                     nextBlock.clear();
@@ -366,7 +366,7 @@ public class GridManager : MonoBehaviour
                     }
                 }
             }
-            PlayerPrefs.SetInt("newBlock", newBlock.get().GetComponent<Block>().value);
+            PlayerPrefs.SetInt("newBlock", newBlock.isEmpty() ? NULL_NUMBER : newBlock.get().GetComponent<Block>().value);
             PlayerPrefs.SetInt("nextBlock", nextBlock.get().GetComponent<Block>().value);
         }
         PlayerPrefs.Save();
