@@ -476,9 +476,9 @@ public class GridManager : MonoBehaviour
 
     private Vector2 GridToWorldPoint(int row, int col)
     {
-        float posX = gridBaseOffset.y + (row * blockSize + (row + 1) * borderSpacing) + halfBlockSize;
-        float posY = gridBaseOffset.x + (col * blockSize + (col + 1) * borderSpacing) + halfBlockSize;
-        return new Vector2(posY, posX);
+        float posY = gridBaseOffset.y + (row * blockSize + (row + 1) * borderSpacing) + halfBlockSize;
+        float posX = gridBaseOffset.x + (col * blockSize + (col + 1) * borderSpacing) + halfBlockSize;
+        return new Vector2(posX, posY);
     }
 
 
@@ -1058,13 +1058,13 @@ public class GridManager : MonoBehaviour
     #region helper
     private List<T> RemoveDuplicateValue<T>(List<T> resultBlockList)
     {
-        var castedList = new List<T>();
+        var distinctList = new List<T>();
         foreach (var block in resultBlockList)
         {
-            if (castedList.Contains(block)) continue;
-            castedList.Add(block);
+            if (distinctList.Contains(block)) continue;
+            distinctList.Add(block);
         }
-        return castedList;
+        return distinctList;
     }
     #endregion helper
 
