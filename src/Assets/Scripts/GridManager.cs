@@ -358,7 +358,7 @@ public class GridManager : MonoBehaviour
                 {
                     if (blockList[row, col] != null)
                     {
-                        PlayerPrefs.SetInt(row + "-" + col, Convert.ToInt32(blockList[row, col].GetComponent<Block>().value));
+                        PlayerPrefs.SetInt(row + "-" + col, blockList[row, col].GetComponent<Block>().value);
                     }
                     else
                     {
@@ -539,7 +539,7 @@ public class GridManager : MonoBehaviour
         }
 
         GameObject blockButton = nextBlock.get();
-        blockButton.transform.localPosition = new Vector2(blockStartPosition.x, blockStartPosition.y);
+        blockButton.transform.localPosition = blockStartPosition;
         blockButton.transform.localScale = new Vector2(blockSize * BLOCK_SCALE_X_RATIO, blockSize * BLOCK_SCALE_Y_RATIO);
         return blockButton;
     }
