@@ -41,7 +41,7 @@ public class Game
         gm.BLOCK_SCALE_X_RATIO = 0.01f;
         gm.BLOCK_SCALE_Y_RATIO = 0.01f;
         gm.canvas = canvas.AddComponent<Canvas>();
-        gm.blocks = Enumerable.Range(0, 10).Select(value =>
+        gm.blocks = Enumerable.Range(0, gm.maxNumber).Select(value =>
         {
             GameObject block = Prefab("Block " + value);
             block.AddComponent<Block>().value = value;
