@@ -4,13 +4,13 @@ using UnityEngine;
 using Xunit;
 using static Scene;
 
-// One short test a job of ../shared/JOBS.md, played as a player would.
+// One short test for each thing the player can do, played as a player would.
 public class JobTests
 {
     private const string FullBoardButOneCell = "11111/11111/11111/11111/11111/11111/1111.";
 
     [Fact]
-    public void J1_StartShowsAFreshBoardAndTheLastHighScore()
+    public void StartShowsAFreshBoardAndTheLastHighScore()
     {
         Game game = Start(Prefs("HighScore=42"));
         GridManager gm = game.gridManager;
@@ -23,7 +23,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J2_DropPutsTheNewBlockInTheColumnAndTheNextBlockComesUp()
+    public void DropPutsTheNewBlockInTheColumnAndTheNextBlockComesUp()
     {
         Game game = Start(Prefs());
         string[] before = game.NewAndNext();
@@ -36,7 +36,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J3_AColumnLineClearsAndScores()
+    public void AColumnLineClearsAndScores()
     {
         Game game = Start(Prefs(Saved("..3", 7)));
         GridManager gm = game.gridManager;
@@ -50,7 +50,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J4_LevelUpPushesTheBlocksUpAndFillsRowZero()
+    public void LevelUpPushesTheBlocksUpAndFillsRowZero()
     {
         Game game = Drop("1.3", 7, 2, "levelUpPoint=9");
 
@@ -61,7 +61,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J5_AFullTopRowEndsTheGame()
+    public void AFullTopRowEndsTheGame()
     {
         Game game = Drop(FullBoardButOneCell, 1, 4, "score=12");
         GridManager gm = game.gridManager;
@@ -73,7 +73,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J6_ResetStartsAFreshGameAfterAnAdAndKeepsTheHighScore()
+    public void ResetStartsAFreshGameAfterAnAdAndKeepsTheHighScore()
     {
         Game game = Drop(FullBoardButOneCell, 1, 4, "HighScore=30");
         GridManager gm = game.gridManager;
@@ -89,7 +89,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J7_PauseStopsPlayUntilRestore()
+    public void PauseStopsPlayUntilRestore()
     {
         Game game = Start(Prefs());
         GridManager gm = game.gridManager;
@@ -107,7 +107,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J8_SoundTurnsOffAndStaysOffAtTheNextStart()
+    public void SoundTurnsOffAndStaysOffAtTheNextStart()
     {
         string prefs = Prefs();
         Game game = Start(prefs);
@@ -123,7 +123,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J9_GiveUpEndsTheGame()
+    public void GiveUpEndsTheGame()
     {
         Game game = Start(Prefs());
 
@@ -134,7 +134,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J10_BackOpensTheQuitDialogAndQuitSavesAndEnds()
+    public void BackOpensTheQuitDialogAndQuitSavesAndEnds()
     {
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
         Console.SetIn(new StringReader("back\ncancel\ndrop 1\nback quit\ndrop 2\n"));
@@ -149,7 +149,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J11_AGameLeftForTheBackgroundResumesAtTheNextStart()
+    public void AGameLeftForTheBackgroundResumesAtTheNextStart()
     {
         string prefs = Prefs();
         Game game = Start(prefs);
@@ -171,7 +171,7 @@ public class JobTests
     }
 
     [Fact]
-    public void J12_AKeyStopsTheFallingBlockInItsCell()
+    public void AKeyStopsTheFallingBlockInItsCell()
     {
         Game game = Start(Prefs(), gm => gm.blockAnimationHandler.moveSpeed = 1);
 
